@@ -52,7 +52,7 @@ namespace Belrario.Driver.AiSupport
             // enabled.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             client = new HttpClient(handler);
-            client.BaseAddress = new System.Uri("https://service.example/api/ai-support/client/");
+            client.BaseAddress = new System.Uri(System.Configuration.ConfigurationManager.AppSettings["SupportApiBaseAddress"] ?? "https://service.example/api/ai-support/client/");
             client.Timeout = System.TimeSpan.FromSeconds(30);
             // Responses over 1 MiB fail instead of being buffered.
             client.MaxResponseContentBufferSize = 1048576;

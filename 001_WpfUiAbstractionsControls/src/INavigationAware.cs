@@ -1,0 +1,8 @@
+namespace Wpf.Ui.Abstractions.Controls;
+
+/// <summary>
+/// Marks objects that take part in navigation.
+/// </summary>
+public interface INavigationAware
+{
+}
