@@ -132,7 +132,7 @@ namespace Belrario.Driver.AiSupport
             if (!expired && Connected) return;
             lock (sync) { if (watch == null) return; watch.Dispose(); watch = null; }
             if (!expired) { PreparationFailed?.Invoke(); return; }
-            try { EndProcesses(Username, folder); } catch { }
+            try { End(Username, folder); } catch { }
         }
 
         private void StopWatch() { lock (sync) { watch?.Dispose(); watch = null; } }
@@ -273,18 +273,45 @@ namespace Belrario.Driver.AiSupport
         }
 
         /// <summary>
+        /// Stops the service, then ends what still runs: a service that did not stop in time too.
+        /// </summary>
+        private static void End(string name, string folder)
+        {
+            try { StopService(name); } catch { }
+            EndProcesses(name, folder);
+        }
+
+        private static void StopService(string name)
+        {
+            using (var service = new ServiceController(name))
+            {
+                ServiceControllerStatus status;
+                try { status = service.Status; } catch (InvalidOperationException) { return; } // no such service
+                if (status == ServiceControllerStatus.Stopped) return;
+                if (status != ServiceControllerStatus.StopPending) service.Stop();
+                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+            }
+        }
+
+        /// <summary>
         /// Ends the tunnel, the service's sshd and its sessions (their command lines name the
         /// folder), and whatever still runs under the account.
         /// </summary>
         private static void EndProcesses(string name, string folder)
         {
+            // Ending the processes that run as LocalSystem takes the debug privilege of an administrator.
+            try { Process.EnterDebugMode(); } catch { }
             using (var searcher = new ManagementObjectSearcher("SELECT Handle, ProcessId, CommandLine FROM Win32_Process"))
                 foreach (ManagementObject process in searcher.Get())
                     using (process)
                     {
                         var owner = new object[2];
-                        if ((Convert.ToString(process["CommandLine"]) ?? "").IndexOf(folder, StringComparison.OrdinalIgnoreCase) < 0 &&
-                            !(Convert.ToUInt32(process.InvokeMethod("GetOwner", owner)) == 0 && string.Equals(owner[0] as string, name, StringComparison.OrdinalIgnoreCase))) continue;
+                        try
+                        {
+                            if ((Convert.ToString(process["CommandLine"]) ?? "").IndexOf(folder, StringComparison.OrdinalIgnoreCase) < 0 &&
+                                !(Convert.ToUInt32(process.InvokeMethod("GetOwner", owner)) == 0 && string.Equals(owner[0] as string, name, StringComparison.OrdinalIgnoreCase))) continue;
+                        }
+                        catch (ManagementException) { continue; } // ended meanwhile
                         try { using (Process running = Process.GetProcessById(Convert.ToInt32(process["ProcessId"]))) { running.Kill(); running.WaitForExit(10000); } }
                         catch (ArgumentException) { } // already gone
                         catch (InvalidOperationException) { }
@@ -300,7 +327,7 @@ namespace Belrario.Driver.AiSupport
             string folder = Folder(name);
             var failures = new List<Exception>();
             foreach (Action step in new Action[] {
-                () => EndProcesses(name, folder),
+                () => End(name, folder),
                 // 1060: no such service; 1072: already marked for deletion.
                 () => Run(Path.Combine(Environment.SystemDirectory, "sc.exe"), "delete " + name, 1060, 1072),
                 () => DeleteAccount(name),
@@ -321,7 +348,11 @@ namespace Belrario.Driver.AiSupport
                 // The profile goes first: it is found by the account's SID.
                 using (var profiles = new ManagementObjectSearcher("SELECT * FROM Win32_UserProfile WHERE SID = '" + user.Sid.Value + "'"))
                     foreach (ManagementObject profile in profiles.Get())
-                        using (profile) profile.Delete();
+                        using (profile)
+                            for (int attempt = 1; ; attempt++)
+                                try { profile.Delete(); break; }
+                                // The profile stays loaded for a moment after the account's processes end.
+                                catch (ManagementException) when (attempt < 5) { Thread.Sleep(2000); }
                 user.Delete();
             }
         }
