@@ -192,16 +192,12 @@ namespace Belrario.Driver.AiSupport
                         }
             }
             catch { }
-            try
+            switch (RuntimeInformation.OSArchitecture)
             {
-                switch (RuntimeInformation.OSArchitecture)
-                {
-                    case Architecture.X64: result["architecture"] = "x64"; break;
-                    case Architecture.X86: result["architecture"] = "x86"; break;
-                    case Architecture.Arm64: result["architecture"] = "arm64"; break;
-                }
+                case Architecture.X64: result["architecture"] = "x64"; break;
+                case Architecture.X86: result["architecture"] = "x86"; break;
+                case Architecture.Arm64: result["architecture"] = "arm64"; break;
             }
-            catch { }
             result["user_language"] = language;
             return result;
         }
