@@ -100,11 +100,12 @@ namespace Belrario.Driver.AiSupport
         /// </summary>
         internal Task Start(Dictionary<string, object?> relay, DateTimeOffset expires) => Task.Run(() =>
         {
-            string host = Json.Text(relay, "host"), relayPort = Json.Text(relay, "port", "22");
+            string host = Json.Text(relay, "host");
+            int relayPort = int.Parse(Json.Text(relay, "port", "22"), System.Globalization.CultureInfo.InvariantCulture);
             int remotePort = int.Parse(Json.Text(relay, "remote_port"), System.Globalization.CultureInfo.InvariantCulture);
             File.WriteAllText(Path.Combine(folder, "authorized_keys"), Json.Text(relay, "authorized_key").Trim() + "\n");
             File.WriteAllText(Path.Combine(folder, "known_hosts"),
-                (relayPort == "22" ? host : "[" + host + "]:" + relayPort) + " " + Json.Text(relay, "host_key").Trim() + "\n");
+                (relayPort == 22 ? host : "[" + host + "]:" + relayPort) + " " + Json.Text(relay, "host_key").Trim() + "\n");
             using (var service = new ServiceController(Username))
             { service.Start(); service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30)); }
             // ssh -v reports on standard error when the relay accepted the remote forward.
@@ -112,7 +113,7 @@ namespace Belrario.Driver.AiSupport
             var process = new Process { StartInfo = new ProcessStartInfo(Path.Combine(OpenSsh, "ssh.exe"),
                 "-N -v -i \"" + Path.Combine(folder, "relay_key") + "\" -o IdentitiesOnly=yes -o BatchMode=yes -o StrictHostKeyChecking=yes" +
                 " -o \"UserKnownHostsFile=" + folder.Replace('\\', '/') + "/known_hosts\" -o ExitOnForwardFailure=yes -o ServerAliveInterval=15" +
-                " -p " + int.Parse(relayPort, System.Globalization.CultureInfo.InvariantCulture) + " -R " + remotePort + ":127.0.0.1:" + port +
+                " -p " + relayPort + " -R " + remotePort + ":127.0.0.1:" + port +
                 " -- \"" + Json.Text(relay, "user") + "@" + host + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true } };
             process.ErrorDataReceived += (_, line) =>
             {
