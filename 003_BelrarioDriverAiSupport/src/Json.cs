@@ -13,8 +13,9 @@ namespace Belrario.Driver.AiSupport
 
         internal static Dictionary<string, object> Decode(string value)
         {
-            // Non-object JSON at the top level throws rather than returning null.
-            return new JavaScriptSerializer { MaxJsonLength = 1048576 }.Deserialize<Dictionary<string, object>>(value);
+            // Non-object JSON at the top level, and empty text, throw rather than returning null.
+            return new JavaScriptSerializer { MaxJsonLength = 1048576 }.Deserialize<Dictionary<string, object>>(value)
+                ?? throw new System.ArgumentException("The JSON text holds no object.");
         }
 
         internal static string Text(Dictionary<string, object> value, string key, string fallback = "")

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
@@ -23,6 +24,13 @@ public class JsonTests
             Assert.Equal("fallback", Json.Text(null!, "minutes", "fallback"));
         }
         finally { Thread.CurrentThread.CurrentCulture = culture; }
+    }
+
+    [Fact]
+    public void DecodeThrowsForEmptyTextInsteadOfGivingNull()
+    {
+        // An empty context pipe or answer body holds no object: LaunchContext.Read then falls back to an empty context.
+        Assert.Throws<ArgumentException>(() => Json.Decode(""));
     }
 
     [Fact]
