@@ -45,6 +45,13 @@ public class ProgressBar : System.Windows.Controls.ProgressBar
             typeof(ProgressBar),
             new FrameworkPropertyMetadata(typeof(ProgressBar))
         );
+
+        // The secondary parts are hidden while indeterminate, so they are redrawn when that changes,
+        // as the base redraws its own indicator.
+        IsIndeterminateProperty.OverrideMetadata(
+            typeof(ProgressBar),
+            new FrameworkPropertyMetadata(OnSecondaryValueChanged)
+        );
     }
 
     /// <summary>
