@@ -23,8 +23,7 @@ namespace Belrario.Driver.AiSupport
                 }
                 return;
             }
-            Application application = new Application();
-            application.Run(new SupportWindow(args, null));
+            new Application().Run(new SupportWindow(args, null));
         }
     }
 }

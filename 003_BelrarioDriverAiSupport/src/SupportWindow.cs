@@ -97,12 +97,10 @@ internal sealed class SupportWindow : Window
         // the requested language.
         Loaded += async (_, _) =>
         {
-            var readContext = await LaunchContext.Read(args);
-            context = readContext;
+            context = await LaunchContext.Read(args);
             if (closed || closeRequested) return;
             // Falls back to the current language when the context gives none.
-            string requested = Json.Text(context, "user_language", strings.Language);
-            strings = new(requested);
+            strings = new(Json.Text(context, "user_language", strings.Language));
             busy = false;
             BuildUi();
             prepare.Focus();
@@ -117,11 +115,10 @@ internal sealed class SupportWindow : Window
         bool dark = Json.Text(context, "ui_theme", "") == "dark";
         // Only body sizes 14, 16, 18 and 20 are accepted; any other or unparsable value falls back
         // to 14.
-        double fontSize = double.TryParse(Json.Text(context, "ui_body_font_size", ""),
+        FontSize = double.TryParse(Json.Text(context, "ui_body_font_size", ""),
             NumberStyles.Number, CultureInfo.InvariantCulture, out double requestedFont) &&
             (requestedFont == 14 || requestedFont == 16 || requestedFont == 18 || requestedFont == 20)
             ? requestedFont : 14;
-        FontSize = fontSize;
         FontFamily = SystemFonts.MessageFontFamily;
         // Both dictionaries are cleared because ApplyAppearance runs on each rebuild; otherwise
         // theme dictionaries would pile up.
@@ -644,8 +641,8 @@ internal sealed class SupportWindow : Window
         bool translationUsable = Json.Text(translation, "language") == strings.Language &&
             (translationStatus == "translated" || translationStatus == "unchanged") &&
             fields is not null && new[] { "goal", "allowed_scope", "completion_criteria", "stop_conditions" }
-                .All(key => fields.ContainsKey(key) && fields[key] is string &&
-                    string.IsNullOrWhiteSpace((string)fields[key]!) == string.IsNullOrWhiteSpace(Json.Text(data, key, "")));
+                .All(key => fields.ContainsKey(key) && fields[key] is string translated &&
+                    string.IsNullOrWhiteSpace(translated) == string.IsNullOrWhiteSpace(Json.Text(data, key, "")));
         var summaryData = translationUsable ? fields! : data;
         task.Text = strings.Format("RequestSummary", Json.Text(summaryData, "goal"),
             Json.Text(summaryData, "allowed_scope"), Json.Text(summaryData, "completion_criteria"),
