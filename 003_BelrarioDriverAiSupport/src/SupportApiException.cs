@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-
 namespace Belrario.Driver.AiSupport
 {
     /// <summary>

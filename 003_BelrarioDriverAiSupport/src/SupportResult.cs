@@ -15,13 +15,13 @@ namespace Belrario.Driver.AiSupport
         internal static SupportResult Parse(Dictionary<string, object> session, Strings strings)
         {
             Dictionary<string, object> result = Json.Object(session, "final_result");
-            int id, completionTask, taskId;
+            int id, resultTaskId, taskId;
             if (result == null || Json.Text(result, "status", "") != "available" ||
                 Json.Text(result, "schema_version", "") != "1" ||
                 Json.Text(result, "language", "") != strings.Language ||
                 !int.TryParse(Json.Text(result, "id", ""), out id) || id <= 0 ||
-                !int.TryParse(Json.Text(result, "task_id", ""), out completionTask) || completionTask <= 0 ||
-                !int.TryParse(Json.Text(session, "task_id", ""), out taskId) || completionTask != taskId) return null;
+                !int.TryParse(Json.Text(result, "task_id", ""), out resultTaskId) || resultTaskId <= 0 ||
+                !int.TryParse(Json.Text(session, "task_id", ""), out taskId) || resultTaskId != taskId) return null;
             string state;
             switch (Json.Text(result, "resolution", ""))
             { case "resolved": state = "ResultResolved"; break; case "pending_verification": state = "ResultVerify"; break;
