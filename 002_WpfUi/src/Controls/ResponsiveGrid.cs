@@ -731,7 +731,7 @@ public class ResponsiveGrid : Panel
         }
 
         var placements = new List<CellPlacement>();
-        var rowHeights = new List<double> { };
+        var rowHeights = new List<double>();
         var hiddenChildren = new List<UIElement>();
         int column = 0;
         int row = 0;
@@ -847,8 +847,7 @@ public class ResponsiveGrid : Panel
             // spacing 20 starts at 170.
             double x = placement.Column * (columnWidth + columnSpacing);
             double cellHeight = rowHeights[placement.Row];
-            double rowTop = rowOffsets[placement.Row];
-            double y = rowTop;
+            double y = rowOffsets[placement.Row];
             double elementHeight = placement.Child.DesiredSize.Height;
             double arrangeHeight = elementHeight;
 
@@ -903,9 +902,9 @@ public class ResponsiveGrid : Panel
 
     private void ArrangeAllToEmptyRect()
     {
-        foreach (object? child in InternalChildren)
+        foreach (UIElement? child in InternalChildren)
         {
-            ((UIElement?)child)?.Arrange(new Rect());
+            child?.Arrange(new Rect());
         }
     }
 
